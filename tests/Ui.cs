@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -20,7 +21,9 @@ namespace RenviDex.Tests {
     /// </summary>
     internal sealed class Ui : IDisposable {
         internal const string Origin = "https://renvidex.example";
+        internal const string OpenFailed = "기본 브라우저를 열지 못했습니다";
         internal readonly string Profile;
+        private readonly bool ownProfile;
         internal readonly MainWindow Window;
         internal readonly List<string> Boxes = new List<string>();
         internal Func<Form, DialogResult> Answer = form => DialogResult.No;
@@ -28,11 +31,13 @@ namespace RenviDex.Tests {
 
         internal Ui(string callback = null, string profile = null, bool show = true) {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            ownProfile = profile == null;
             Profile = profile ?? Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"));
             Window = Program.Open(Profile, callback == null ? new string[0] : new[] { callback });
             watcher.Tick += (s, e) => {
                 foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != Window && f.Visible && f.Modal).ToList()) {
-                    Boxes.Add(form.GetType().Name + ": " + form.Text);
+                    // Mono's message box keeps its text in a field of its own form.
+                    Boxes.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) ?? form.Text);
                     form.DialogResult = Answer(form);
                 }
             };
@@ -77,7 +82,7 @@ namespace RenviDex.Tests {
             watcher.Dispose();
             if (!Window.IsDisposed) Window.Close();
             Window.Dispose();
-            try { Directory.Delete(Profile, true); } catch (IOException) { }
+            if (ownProfile) Directory.Delete(Profile, true);
         }
     }
 }

@@ -41,10 +41,13 @@ namespace RenviDex.Desktop {
             return userInitiated && IsAppUrl(requester, origin) && IsAppUrl(document, origin);
         }
 
+        /// <summary>
+        /// User-info is refused on web links only: in a mailto address it is the mailbox name.
+        /// </summary>
         internal static bool IsExternalUrl(string value) {
             Uri url;
-            return Uri.TryCreate(value, UriKind.Absolute, out url) && string.IsNullOrEmpty(url.UserInfo) &&
-                (url.Scheme == "https" || url.Scheme == "http" || url.Scheme == "mailto");
+            return Uri.TryCreate(value, UriKind.Absolute, out url) && (url.Scheme == "mailto" ||
+                string.IsNullOrEmpty(url.UserInfo) && (url.Scheme == "https" || url.Scheme == "http"));
         }
 
         /// <summary>
