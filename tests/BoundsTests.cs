@@ -8,7 +8,7 @@ namespace RenviDex.Tests {
     public class BoundsTests {
         [Fact]
         public void ClosingSavesTheBoundsAndTheNextStartRestoresThemOnTheScreen() {
-            string profile = Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"));
+            string profile = Ui.NewFolder();
             string saved = Path.Combine(profile, "window.txt");
             try {
                 using (var ui = new Ui(profile: profile)) ui.Window.Bounds = new Rectangle(100, 80, 900, 600);

@@ -45,8 +45,7 @@ namespace RenviDex.Tests {
 
         [Fact]
         public void AStartThatFailsIsLoggedAndShowsItsMessage() {
-            string profile = Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(profile);
+            string profile = Ui.NewFolder();
             // A file where the browser's user data folder belongs makes the environment fail.
             File.WriteAllText(Path.Combine(profile, "WebView2"), "");
             try {
@@ -96,8 +95,7 @@ namespace RenviDex.Tests {
 
         [Fact]
         public void TheStartupLogKeepsTwentyLinesAndStartsOverAt16KiB() {
-            string profile = Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(profile);
+            string profile = Ui.NewFolder();
             string log = Path.Combine(profile, "startup.log");
             try {
                 for (int attempt = 1; attempt <= 25; attempt++) Startup.Record(profile, "controller", new IOException(), attempt);

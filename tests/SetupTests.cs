@@ -11,7 +11,7 @@ namespace RenviDex.Tests {
     /// its install folder and its registry (Mono keeps HKEY_CURRENT_USER under HOME) are its own.
     /// </summary>
     public class SetupTests : IDisposable {
-        private readonly string home = Path.Combine(Path.GetTempPath(), "renvidex-home-" + Guid.NewGuid().ToString("N"));
+        private readonly string home = Ui.NewFolder();
         private string Root => Path.Combine(home, ".local", "share", "Programs", "RenviDex");
         private string App => Path.Combine(Root, "1.0.3");
         private string Command => Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes", "renvidex", "shell", "open", "command", "values.xml");

@@ -32,7 +32,7 @@ namespace RenviDex.Tests {
         internal Ui(string callback = null, string profile = null, bool show = true) {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             ownProfile = profile == null;
-            Profile = profile ?? Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"));
+            Profile = profile ?? NewFolder();
             Window = Program.Open(Profile, callback == null ? new string[0] : new[] { callback });
             watcher.Tick += (s, e) => {
                 foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != Window && f.Visible && f.Modal).ToList()) {
@@ -54,6 +54,10 @@ namespace RenviDex.Tests {
         internal void Open() {
             Window.Show();
             Until(() => Core != null && Core.Source != "about:blank" && !Notice.Visible);
+        }
+
+        internal static string NewFolder() {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "renvidex-test-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         internal static void Until(Func<bool> condition) {

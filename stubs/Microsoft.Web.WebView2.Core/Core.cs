@@ -3,7 +3,6 @@
 // their events as the runtime does. The public methods marked "stand-in" let tests and tries
 // raise what a page or the browser would start.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -105,9 +104,15 @@ namespace Microsoft.Web.WebView2.Core {
             new TaskCompletionSource<CoreWebView2PermissionRequestedEventArgs>();
         private bool deferred;
 
-        public string Uri { get; internal set; }
-        public CoreWebView2PermissionKind PermissionKind { get; internal set; }
-        public bool IsUserInitiated { get; internal set; }
+        internal CoreWebView2PermissionRequestedEventArgs(string uri, CoreWebView2PermissionKind kind, bool userInitiated) {
+            Uri = uri;
+            PermissionKind = kind;
+            IsUserInitiated = userInitiated;
+        }
+
+        public string Uri { get; }
+        public CoreWebView2PermissionKind PermissionKind { get; }
+        public bool IsUserInitiated { get; }
         public CoreWebView2PermissionState State { get; set; }
         public bool SavesInProfile { get; set; }
         public bool Handled { get; set; }
@@ -155,7 +160,7 @@ namespace Microsoft.Web.WebView2.Core {
         /// </summary>
         public Task<CoreWebView2PermissionRequestedEventArgs> RequestPermission(string uri,
                 CoreWebView2PermissionKind kind, bool userInitiated) {
-            var e = new CoreWebView2PermissionRequestedEventArgs { Uri = uri, PermissionKind = kind, IsUserInitiated = userInitiated };
+            var e = new CoreWebView2PermissionRequestedEventArgs(uri, kind, userInitiated);
             PermissionRequested?.Invoke(this, e);
             return e.Handled ? e.Answer() : core.Ask(e);
         }
@@ -200,7 +205,7 @@ namespace Microsoft.Web.WebView2.Core {
         /// </summary>
         public Task<CoreWebView2PermissionRequestedEventArgs> RequestPermission(string uri,
                 CoreWebView2PermissionKind kind, bool userInitiated) {
-            return Ask(new CoreWebView2PermissionRequestedEventArgs { Uri = uri, PermissionKind = kind, IsUserInitiated = userInitiated });
+            return Ask(new CoreWebView2PermissionRequestedEventArgs(uri, kind, userInitiated));
         }
 
         /// <summary>Stand-in: the page creates a frame.</summary>
