@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -107,7 +106,7 @@ namespace RenviDex.Desktop {
                 // Makes up to three attempts, with delays of 300 ms and then 600 ms between them.
                 // Each failure sets restartRequired, so the next attempt starts on a fresh
                 // control.
-                for (int attempt = 1; attempt <= 3; attempt++) {
+                for (int attempt = 1; attempt <= Startup.MaxAttempts; attempt++) {
                     // The phase value is passed to Startup.Record and names the step that threw:
                     // environment, controller or settings.
                     string phase = "environment";
@@ -135,7 +134,7 @@ namespace RenviDex.Desktop {
                         // Handlers compare view with this captured control. Events from a control
                         // that ResetView has since replaced are then ignored.
                         WebView2 activeView = view;
-                        core.Settings.UserAgent += " RenviDexDesktop/1.0.3";
+                        core.Settings.UserAgent += " " + Policy.Product;
                         core.Settings.AreHostObjectsAllowed = false;
                         core.Settings.IsWebMessageEnabled = false;
                         // DevTools are on only when extra browser arguments were supplied.
@@ -191,8 +190,7 @@ namespace RenviDex.Desktop {
                         };
                         // Iframes raise their own permission events, so each new frame and its
                         // child frames get their own guard.
-                        EventHandler<CoreWebView2FrameCreatedEventArgs> frameHandler = (s, e) => GuardFramePermissions(e.Frame);
-                        core.FrameCreated += frameHandler;
+                        core.FrameCreated += (s, e) => GuardFramePermissions(e.Frame);
                         core.ProcessFailed += (s, e) => {
                             if (view != activeView || IsDisposed || Disposing) return;
                             if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited ||

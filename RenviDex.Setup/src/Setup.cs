@@ -109,8 +109,7 @@ internal static class Setup
             uninstall.SetValue("NoModify", 1); uninstall.SetValue("NoRepair", 1);
         }
 
-        string[] shortcutFolders = new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs) };
-        foreach (string folder in shortcutFolders)
+        foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs) })
         {
             // Skip shell folders that are unset or missing.
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
