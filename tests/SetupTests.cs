@@ -88,7 +88,8 @@ namespace RenviDex.Tests {
             Directory.CreateDirectory(Root);
             using (Process link = Process.Start("ln", "-s " + elsewhere + " " + App)) link.WaitForExit();
             Assert.Equal(1, Install(out string error));
-            Assert.Equal("설치 경로가 링크입니다. 일반 폴더를 사용해주세요.", error.Trim());
+            // Mono's Windows Forms may write "Could not set X locale modifiers" first.
+            Assert.EndsWith("설치 경로가 링크입니다. 일반 폴더를 사용해주세요.", error.Trim());
             Assert.Empty(Directory.EnumerateFileSystemEntries(elsewhere));
             Assert.False(File.Exists(Command));
         }
